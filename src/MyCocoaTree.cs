@@ -369,7 +369,15 @@ namespace RenvoNex.MyCocoaTree
         {
             if (alpha <= 0) return;
             using (ImageAttributes attrs = new ImageAttributes())
-            { ColorMatrix matrix = new ColorMatrix(); matrix.Matrix33 = alpha; attrs.SetColorMatrix(matrix); RectangleF area = StageRectangle(stage, growth); PointF[] corners = { new PointF(area.Left, area.Top), new PointF(area.Right, area.Top), new PointF(area.Left, area.Bottom) }; g.DrawImage(Stages[stage], corners, new RectangleF(0, 0, Stages[stage].Width, Stages[stage].Height), GraphicsUnit.Pixel, attrs); }
+            { ColorMatrix matrix = new ColorMatrix(); matrix.Matrix33 = alpha; attrs.SetColorMatrix(matrix); RectangleF area = StageRectangle(stage, growth); PointF[] corners = { new PointF(area.Left, area.Top), new PointF(area.Right, area.Top), new PointF(area.Left, area.Bottom) }; DrawPoints(g, Stages[stage], corners, new RectangleF(0, 0, Stages[stage].Width, Stages[stage].Height), attrs); }
+        }
+        /// <summary>
+        /// Applies the world transform to the destination points itself, since libgdiplus (Mono)
+        /// leaves it out of DrawImage with points.
+        /// </summary>
+        static void DrawPoints(Graphics g, Image image, PointF[] corners, RectangleF source, ImageAttributes attrs)
+        {
+            using (Matrix world = g.Transform) { world.TransformPoints(corners); g.ResetTransform(); g.DrawImage(image, corners, source, GraphicsUnit.Pixel, attrs); g.Transform = world; }
         }
         public static Bitmap LeafSprite(int variant, int opacity = 65)
         {
@@ -379,7 +387,7 @@ namespace RenvoNex.MyCocoaTree
                 // Fits the leaf into a 30 × 44 box; the variant both rotates the leaf (0 gives
                 // -30°, 2 gives 16°) and picks one of the three leaf cells.
                 Bitmap source = Leaves[variant % 3]; float scale = Math.Min(30f / source.Width, 44f / source.Height), w = source.Width * scale, h = source.Height * scale;
-                g.DrawImage(source, new[] { new PointF(-w / 2, -h / 2), new PointF(w / 2, -h / 2), new PointF(-w / 2, h / 2) }, new RectangleF(0, 0, source.Width, source.Height), GraphicsUnit.Pixel, attrs); }
+                DrawPoints(g, source, new[] { new PointF(-w / 2, -h / 2), new PointF(w / 2, -h / 2), new PointF(-w / 2, h / 2) }, new RectangleF(0, 0, source.Width, source.Height), attrs); }
             return bitmap;
         }
         public static void Pod(Graphics g, int index, RectangleF area) { RectangleF source = PodSources[index]; Rectangle bounds = SourceBounds; source.Offset(-bounds.Left, -SourceBounds.Top); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Photo, area, source, GraphicsUnit.Pixel); }
