@@ -23,7 +23,7 @@ namespace RenvoNex.MyCocoaTree
  /// </summary>
  internal sealed class ChoiceStrip:FlowLayoutPanel{
   readonly Button[] buttons;
-  public ChoiceStrip(string[] names,int selected,Action<int> chosen){int width=names.Length>3?118:160,perRow=490/(width+4);buttons=new Button[names.Length];
+  public ChoiceStrip(string[] names,int selected,Action<int> chosen){int width=names.Length>3?118:158,perRow=490/(width+4);buttons=new Button[names.Length];
    for(int i=0;i<names.Length;i++){int index=i;Button button=new Button{Text=names[i],Width=width,Height=32,Margin=new Padding(0,0,4,4)};CocoaTheme.Style(button);button.Click+=delegate{Mark(index);chosen(index);};buttons[i]=button;Controls.Add(button);}
    Height=(names.Length+perRow-1)/perRow*36;Mark(selected);}
   void Mark(int index){for(int i=0;i<buttons.Length;i++){buttons[i].BackColor=i==index?CocoaTheme.Gold:CocoaTheme.Input;buttons[i].ForeColor=i==index?CocoaTheme.Background:CocoaTheme.Cream;}}

@@ -22,7 +22,7 @@ namespace WindowsStandIn
             if (display == IntPtr.Zero) { Console.Error.WriteLine("No X display."); Environment.Exit(1); }
             root = X.XDefaultRootWindow(display); width = D.XDisplayWidth(display, 0); height = D.XDisplayHeight(display, 0);
             wallpaper = X.XInternAtom(display, Win32.WallpaperProperty, false);
-            progman = D.XCreateSimpleWindow(display, root, 0, 0, (uint)width, (uint)height, 0, IntPtr.Zero, (IntPtr)0x2f4f3a);
+            progman = D.XCreateSimpleWindow(display, root, 0, 0, (uint)width, (uint)height, 0, IntPtr.Zero, (IntPtr)Win32.DesktopColour);
             Name(progman, "Progman");
             IntPtr view = D.XCreateWindow(display, progman, 0, 0, (uint)width, (uint)height, 0, 0, 2, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             Name(view, "SHELLDLL_DefView");
@@ -56,7 +56,7 @@ namespace WindowsStandIn
             { byte[] bytes = new byte[(int)count]; Marshal.Copy(data, bytes, 0, bytes.Length); X.XFree(data); path = System.Text.Encoding.UTF8.GetString(bytes); }
             Bitmap image = null;
             try { if (!string.IsNullOrEmpty(path)) using (Image file = Image.FromFile(path)) image = new Bitmap(file, width, height); } catch (Exception) { image = null; }
-            if (image == null) { D.XSetWindowBackground(display, progman, (IntPtr)0x2f4f3a); D.XClearWindow(display, progman); X.XFlush(display); return; }
+            if (image == null) { D.XSetWindowBackground(display, progman, (IntPtr)Win32.DesktopColour); D.XClearWindow(display, progman); X.XFlush(display); return; }
             using (image)
             {
                 BitmapData bits = image.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);

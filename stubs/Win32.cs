@@ -20,6 +20,7 @@ namespace WindowsStandIn
     public static class Win32
     {
         internal const string WallpaperProperty = "_WINDOWS_STANDIN_WALLPAPER";
+        internal const int DesktopColour = 0x2f4f3a;
         static readonly IntPtr True = (IntPtr)1, False = IntPtr.Zero, Stock = (IntPtr)1;
         static IntPtr display;
         static readonly Dictionary<IntPtr, IntPtr> dcs = new Dictionary<IntPtr, IntPtr>();
@@ -28,6 +29,9 @@ namespace WindowsStandIn
         static readonly Dictionary<IntPtr, IntPtr> parents = new Dictionary<IntPtr, IntPtr>();
         static readonly Dictionary<IntPtr, List<int[]>> batches = new Dictionary<IntPtr, List<int[]>>();
         static readonly Dictionary<string, Hotkey> hotkeys = new Dictionary<string, Hotkey>();
+        static readonly Dictionary<IntPtr, Bitmap> layers = new Dictionary<IntPtr, Bitmap>();
+        static Bitmap wallpaper;
+        static string wallpaperPath;
         static long next = 0x10000;
         static bool failed;
         static readonly X.ErrorHandler quiet = delegate { failed = true; return 0; };
@@ -112,15 +116,21 @@ namespace WindowsStandIn
             try
             {
                 if (X.XGetWindowAttributes(Display, Whole(window), attributes) == 0) return null;
+                mapped = Marshal.ReadInt32(attributes, 92) == 2;
                 return new[] { Marshal.ReadInt32(attributes), Marshal.ReadInt32(attributes, 4), Marshal.ReadInt32(attributes, 8), Marshal.ReadInt32(attributes, 12) };
             }
             finally { Marshal.FreeHGlobal(attributes); }
         }
+        static bool mapped;
+        static bool IsMapped(IntPtr window) { return Geometry(window) != null && mapped; }
+        /// <summary>
+        /// Mono's own SetWindowPos moves a control's window, so Mono does not take the move for a
+        /// drag by the user (which closes open menus).
+        /// </summary>
         static void Place(IntPtr window, int x, int y, int width, int height)
         {
-            IntPtr whole = Whole(window);
-            X.XMoveResizeWindow(Display, whole, x, y, (uint)Math.Max(1, width), (uint)Math.Max(1, height));
-            if (whole != window) X.XResizeWindow(Display, window, (uint)Math.Max(1, width), (uint)Math.Max(1, height));
+            if (Control.FromHandle(window) == null) X.XMoveResizeWindow(Display, window, x, y, (uint)Math.Max(1, width), (uint)Math.Max(1, height));
+            else typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethod("SetWindowPos", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, new object[] { window, x, y, Math.Max(1, width), Math.Max(1, height) });
         }
         /// <summary>
         /// A click-through window (WS_EX_TRANSPARENT) takes no input; others take it where they show.
@@ -307,32 +317,64 @@ namespace WindowsStandIn
             Bitmap content;
             using (Bitmap all = Image.FromHbitmap(selected)) content = all.Clone(new Rectangle(Marshal.ReadInt32(origin), Marshal.ReadInt32(origin, 4), width, height), PixelFormat.Format32bppArgb);
             byte[] pixels = new byte[width * height * 4], mask = new byte[stride * height];
-            BitmapData data = content.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            try
-            {
-                for (int y = 0; y < height; y++) Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), pixels, y * width * 4, width * 4);
-                for (int y = 0, i = 3; y < height; y++) for (int x = 0; x < width; x++, i += 4) if (pixels[i] > 0) { mask[y * stride + x / 8] |= (byte)(1 << (x % 8)); pixels[i] = 255; }
-                for (int y = 0; y < height; y++) Marshal.Copy(pixels, y * width * 4, IntPtr.Add(data.Scan0, y * data.Stride), width * 4);
-            }
+            BitmapData data = content.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try { for (int y = 0; y < height; y++) Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), pixels, y * width * 4, width * 4); }
             finally { content.UnlockBits(data); }
+            for (int y = 0, i = 3; y < height; y++) for (int x = 0; x < width; x++, i += 4) if (pixels[i] > 0) mask[y * stride + x / 8] |= (byte)(1 << (x % 8));
             int[] g = Geometry(window);
             int left = g[0], top = g[1];
+            IntPtr parent = GetParent(window), whole = Whole(window);
+            if (parent == IntPtr.Zero) parent = Root;
             if (position != IntPtr.Zero)
             {
-                IntPtr parent = GetParent(window); int x, y; IntPtr child;
-                X.XTranslateCoordinates(Display, Root, parent == IntPtr.Zero ? Root : parent, Marshal.ReadInt32(position), Marshal.ReadInt32(position, 4), out x, out y, out child);
+                int x, y; IntPtr child;
+                X.XTranslateCoordinates(Display, Root, parent, Marshal.ReadInt32(position), Marshal.ReadInt32(position, 4), out x, out y, out child);
                 left = x; top = y;
             }
             if (left != g[0] || top != g[1] || width != g[2] || height != g[3]) Place(window, left, top, width, height);
-            IntPtr whole = Whole(window), bits = X.XCreateBitmapFromData(Display, whole, mask, (uint)width, (uint)height);
+            IntPtr bits = X.XCreateBitmapFromData(Display, whole, mask, (uint)width, (uint)height);
             X.XShapeCombineMask(Display, whole, 0, 0, 0, bits, 0);
             X.XFreePixmap(Display, bits);
             InputShape(window);
+            Bitmap previous;
+            if (layers.TryGetValue(whole, out previous)) previous.Dispose();
+            layers[whole] = content;
             Image old = control.BackgroundImage;
             control.BackgroundImageLayout = ImageLayout.None;
-            control.BackgroundImage = content;
+            control.BackgroundImage = Compose(parent, whole, left, top, content);
             if (old != null) old.Dispose();
             return True;
+        }
+
+        /// <summary>
+        /// What the window shows: its pixels blended over what lies beneath them, the wallpaper (or
+        /// the desktop's plain colour) and this process's layered windows below it, as Windows
+        /// blends a layered window over the screen.
+        /// </summary>
+        static Bitmap Compose(IntPtr parent, IntPtr whole, int left, int top, Bitmap content)
+        {
+            Bitmap shown = new Bitmap(content.Width, content.Height, PixelFormat.Format32bppArgb);
+            using (Graphics g = Graphics.FromImage(shown))
+            {
+                string path = Text(Root, WallpaperProperty);
+                int[] area = Geometry(parent);
+                if (path != wallpaperPath || area != null && (wallpaper == null || wallpaper.Width != area[2] || wallpaper.Height != area[3]))
+                {
+                    if (wallpaper != null) wallpaper.Dispose();
+                    wallpaper = null; wallpaperPath = path;
+                    try { if (!string.IsNullOrEmpty(path) && area != null) using (Image file = Image.FromFile(path)) wallpaper = new Bitmap(file, area[2], area[3]); } catch (Exception) { wallpaper = null; }
+                }
+                g.Clear(Color.FromArgb(DesktopColour | unchecked((int)0xFF000000)));
+                if (wallpaper != null) g.DrawImage(wallpaper, new Rectangle(0, 0, content.Width, content.Height), new Rectangle(left, top, content.Width, content.Height), GraphicsUnit.Pixel);
+                foreach (IntPtr sibling in Children(parent))
+                {
+                    Bitmap below; int[] at;
+                    if (sibling == whole) break;
+                    if (layers.TryGetValue(sibling, out below) && (at = Geometry(sibling)) != null && IsMapped(sibling)) g.DrawImageUnscaled(below, at[0] - left, at[1] - top);
+                }
+                g.DrawImageUnscaled(content, 0, 0);
+            }
+            return shown;
         }
 
         /// <summary>
@@ -371,7 +413,8 @@ namespace WindowsStandIn
         }
 
         /// <summary>
-        /// SPI_GETDESKWALLPAPER (115) and SPI_SETDESKWALLPAPER (20). The wallpaper is a UTF-8
+        /// SPI_GETDESKWALLPAPER (115) and SPI_SETDESKWALLPAPER (20), which fails for a file that
+        /// does not load as an image. The wallpaper is a UTF-8
         /// property of the root window, which the desktop stand-in paints.
         /// </summary>
         public static IntPtr SystemParametersInfoW(int action, int length, IntPtr path, int flags)
@@ -385,7 +428,8 @@ namespace WindowsStandIn
             }
             if (action != 20) return False;
             string file = Marshal.PtrToStringUni(path);
-            try { using (Image.FromFile(file)) { } } catch (Exception) { return False; }
+            // An empty path takes the wallpaper away, as on Windows.
+            if (file != "") try { using (Image.FromFile(file)) { } } catch (Exception) { return False; }
             byte[] bytes = Encoding.UTF8.GetBytes(file);
             X.XChangeProperty(Display, Root, X.XInternAtom(Display, WallpaperProperty, false), X.XInternAtom(Display, "UTF8_STRING", false), 8, 0, bytes, bytes.Length);
             X.XSync(Display, false);
@@ -409,7 +453,6 @@ namespace WindowsStandIn
         [DllImport(Lib)] public static extern int XGetWindowAttributes(IntPtr display, IntPtr window, IntPtr attributes);
         [DllImport(Lib)] public static extern bool XTranslateCoordinates(IntPtr display, IntPtr source, IntPtr target, int x, int y, out int targetX, out int targetY, out IntPtr child);
         [DllImport(Lib)] public static extern int XMoveResizeWindow(IntPtr display, IntPtr window, int x, int y, uint width, uint height);
-        [DllImport(Lib)] public static extern int XResizeWindow(IntPtr display, IntPtr window, uint width, uint height);
         [DllImport(Lib)] public static extern int XReparentWindow(IntPtr display, IntPtr window, IntPtr parent, int x, int y);
         [DllImport(Lib)] public static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
         [DllImport(Lib)] public static extern int XGetWindowProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr offset, IntPtr length, bool delete, IntPtr type, out IntPtr actualType, out int format, out IntPtr count, out IntPtr after, out IntPtr data);
