@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 dotnet build src/MyCocoaTree.csproj -c Release -nologo -v q || { echo "0 passed, 1 failed"; exit 1; }
 out=$PWD/src/bin/Release/net48 report=$PWD/test-output/report.txt
 rm -rf test-output && mkdir -p test-output
-xvfb-run -a -s "-screen 0 1366x768x24" bash -c "mono '$out/WindowsStandIn.exe' & sleep 1; mono '$out/MyCocoaTree.exe' --self-test '$report'"
+xvfb-run -a -s "-screen 0 1366x768x24" bash -c "mono '$out/WindowsStandIn.exe' 2>/dev/null & sleep 1; mono '$out/MyCocoaTree.exe' --self-test '$report'"
 [ -f "$report" ] && cat "$report" || echo "FAIL: no report written" > "$report"
 passed=$(grep -c '^PASS:' "$report") failed=$(grep -c '^FAIL:' "$report")
 echo "$passed passed, $failed failed"

@@ -477,6 +477,42 @@ namespace RenvoNex.MyCocoaTree
                     }
                     panel.Hide();
                 }
+                // Each control of the growth, placement and effects sections writes the setting it
+                // names and reports the change once.
+                TreeState chosen = new TreeState();
+                int changes = 0;
+                using (ControlsPanel settings = new ControlsPanel(chosen, () => changes++, () => { }))
+                {
+                    settings.Show();
+                    Application.DoEvents();
+                    foreach (Control control in Descendants(settings))
+                    {
+                        if (control is ComboBox speed && speed.Items.Contains("Demo · 36 minutes")) speed.SelectedIndex = 3;
+                        if (control is NumericUpDown start && start.DecimalPlaces == 1) start.Value = 40;
+                        if (control is CheckBox box && (box.Text.StartsWith("Grow while") || box.Text.StartsWith("Show progress") || box.Text.StartsWith("Show current-stage"))) box.Checked = !box.Checked;
+                    }
+                    foreach (Control control in Descendants(settings))
+                        if (control is Button button && button.Text == "Set starting point") button.PerformClick();
+                    Check(chosen.GrowthRate == 120 && chosen.Growth == .4 && !chosen.OfflineGrowth && chosen.ShowProgress && !chosen.ShowStageInfo && changes == 5,
+                          "Growth controls set speed, starting point, offline growth, progress and stage icon", results);
+                    changes = 0;
+                    foreach (Control control in Descendants(settings))
+                    {
+                        if (control is ComboBox edge && edge.Items.Contains("Bottom right")) edge.SelectedIndex = 1;
+                        if (control is NumericUpDown size && size.Minimum == 55) size.Value = 70;
+                        if (control is NumericUpDown inset && inset.Maximum == 80) inset.Value = 30;
+                    }
+                    Check(chosen.Right && chosen.Size == 70 && chosen.Inset == 30 && changes == 3, "Placement controls set edge, size and edge gap", results);
+                    changes = 0;
+                    foreach (Control control in Descendants(settings))
+                    {
+                        if (control is CheckBox box && (box.Text.StartsWith("Subtle falling") || box.Text.StartsWith("Show simulated rain") || box.Text.StartsWith("Reduced motion") || box.Text.StartsWith("Clickable"))) box.Checked = !box.Checked;
+                        if (control is NumericUpDown visibility && visibility.Minimum == 30) visibility.Value = 50;
+                    }
+                    Check(!chosen.Leaves && !chosen.Rain && chosen.ReducedMotion && !chosen.ClickablePods && chosen.LeafOpacity == 50 && chosen.RainOpacity == 50 && changes == 6,
+                          "Effects controls set leaves, rain, their visibility, reduced motion and pods", results);
+                    settings.Hide();
+                }
                 // Stage -1 here, against 0 to 5 in the stage loop below.
                 for (int island = 0; island < 3; island++)
                     using (InfoPanel info = new InfoPanel(island, -1))
@@ -530,9 +566,24 @@ namespace RenvoNex.MyCocoaTree
                     _ = wallpaperPreview.Handle;
                     Check(wallpaperPreview.Controls.Count == 2, "Optional wallpaper preview window creates successfully", results);
                 }
+                // Each render command runs as its own process, as from the command line, and its file
+                // must decode at the size that its code draws.
+                foreach (object[] render in new[] { new object[] { "--render-icon", ".ico", 48, 48 }, new object[] { "--render-preview", ".png", 1366, 768 },
+                    new object[] { "--render-preview-right", ".png", 1366, 768 }, new object[] { "--render-rain-preview", ".png", 1366, 768 },
+                    new object[] { "--render-stages", ".png", 1500, 660 }, new object[] { "--render-backgrounds", ".png", 1500, 440 } })
+                {
+                    string file = Path.Combine(Path.GetDirectoryName(report), ((string)render[0]).Substring(2) + render[1]);
+                    using (Process command = Process.Start(new ProcessStartInfo(Application.ExecutablePath, render[0] + " \"" + file + "\"") { UseShellExecute = false, CreateNoWindow = true }))
+                        command.WaitForExit(60000);
+                    Size decoded = Size.Empty;
+                    if (File.Exists(file) && file.EndsWith(".ico")) { using (Icon icon = new Icon(file)) decoded = icon.Size; }
+                    else if (File.Exists(file)) { using (Bitmap image = new Bitmap(file)) decoded = image.Size; }
+                    Check(decoded == new Size((int)render[2], (int)render[3]), "Render command " + render[0] + " writes its " + render[2] + "x" + render[3] + " image", results);
+                }
                 // Separate save files keep the two Companion checks from sharing state.
                 using (Companion lifecycle = new Companion(Path.Combine(dir, "lifecycle.json"))) lifecycle.VerifyLifecycle(results);
                 using (Companion closeButton = new Companion(Path.Combine(dir, "close-button.json"))) closeButton.VerifyCloseControl(results);
+                using (Companion hotkeys = new Companion(Path.Combine(dir, "hotkeys.json"))) hotkeys.VerifyHotkeys(results);
 
                 // Reached only if no check threw.
                 results.Add("OVERALL: PASS");
