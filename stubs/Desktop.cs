@@ -22,7 +22,13 @@ namespace WindowsStandIn
             if (display == IntPtr.Zero) { Console.Error.WriteLine("No X display."); Environment.Exit(1); }
             root = X.XDefaultRootWindow(display); width = D.XDisplayWidth(display, 0); height = D.XDisplayHeight(display, 0);
             wallpaper = X.XInternAtom(display, Win32.WallpaperProperty, false);
-            progman = D.XCreateSimpleWindow(display, root, 0, 0, (uint)width, (uint)height, 0, IntPtr.Zero, (IntPtr)Win32.DesktopColour);
+            // Override-redirect (0x200), so that a window manager leaves it at the top level, unframed;
+            // the background pixel (2) is the plain colour.
+            IntPtr attributes = Marshal.AllocHGlobal(112);
+            for (int i = 0; i < 112; i += 8) Marshal.WriteInt64(attributes, i, 0);
+            Marshal.WriteInt64(attributes, 8, Win32.DesktopColour); Marshal.WriteInt32(attributes, 88, 1);
+            progman = D.XCreateWindow(display, root, 0, 0, (uint)width, (uint)height, 0, 0, 1, IntPtr.Zero, (IntPtr)0x202, attributes);
+            Marshal.FreeHGlobal(attributes);
             Name(progman, "Progman");
             IntPtr view = D.XCreateWindow(display, progman, 0, 0, (uint)width, (uint)height, 0, 0, 2, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             Name(view, "SHELLDLL_DefView");
@@ -78,7 +84,6 @@ namespace WindowsStandIn
         [DllImport(Lib)] public static extern int XDefaultDepth(IntPtr display, int screen);
         [DllImport(Lib)] public static extern IntPtr XDefaultVisual(IntPtr display, int screen);
         [DllImport(Lib)] public static extern IntPtr XDefaultGC(IntPtr display, int screen);
-        [DllImport(Lib)] public static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint border, IntPtr borderPixel, IntPtr background);
         [DllImport(Lib)] public static extern IntPtr XCreateWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint border, int depth, uint kind, IntPtr visual, IntPtr mask, IntPtr attributes);
         [DllImport(Lib)] public static extern int XSelectInput(IntPtr display, IntPtr window, IntPtr mask);
         [DllImport(Lib)] public static extern int XMapWindow(IntPtr display, IntPtr window);

@@ -169,7 +169,10 @@ namespace WindowsStandIn
         public static IntPtr FindWindowW(IntPtr className, IntPtr title)
         {
             string type = Marshal.PtrToStringUni(className), name = Marshal.PtrToStringUni(title);
-            foreach (IntPtr window in Children(Root))
+            // A window manager's frame holds the application's top-level window one level down.
+            List<IntPtr> windows = new List<IntPtr>();
+            foreach (IntPtr window in Children(Root)) { windows.Add(window); if (Text(window, "_NET_WM_NAME") == null) windows.AddRange(Children(window)); }
+            foreach (IntPtr window in windows)
             {
                 if (name != null && Text(window, "_NET_WM_NAME") != name || type != null && ClassOf(window) != type) continue;
                 IntPtr[] inner = Children(window);
