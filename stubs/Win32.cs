@@ -108,7 +108,7 @@ namespace WindowsStandIn
             finally { Marshal.FreeHGlobal(hint); }
         }
         /// <summary>
-        /// x, y, width and height of the whole window in its parent.
+        /// x, y, width and height of the whole window in its parent, and its map state (2: viewable).
         /// </summary>
         static int[] Geometry(IntPtr window)
         {
@@ -116,13 +116,10 @@ namespace WindowsStandIn
             try
             {
                 if (X.XGetWindowAttributes(Display, Whole(window), attributes) == 0) return null;
-                mapped = Marshal.ReadInt32(attributes, 92) == 2;
-                return new[] { Marshal.ReadInt32(attributes), Marshal.ReadInt32(attributes, 4), Marshal.ReadInt32(attributes, 8), Marshal.ReadInt32(attributes, 12) };
+                return new[] { Marshal.ReadInt32(attributes), Marshal.ReadInt32(attributes, 4), Marshal.ReadInt32(attributes, 8), Marshal.ReadInt32(attributes, 12), Marshal.ReadInt32(attributes, 92) };
             }
             finally { Marshal.FreeHGlobal(attributes); }
         }
-        static bool mapped;
-        static bool IsMapped(IntPtr window) { return Geometry(window) != null && mapped; }
         /// <summary>
         /// Mono's own SetWindowPos moves a control's window, so Mono does not take the move for a
         /// drag by the user (which closes open menus).
@@ -207,9 +204,8 @@ namespace WindowsStandIn
         }
         public static IntPtr IsWindow(IntPtr window)
         {
-            IntPtr attributes = Marshal.AllocHGlobal(256);
-            try { int status = 0; return Bool(window != IntPtr.Zero && Quietly(Display, delegate { status = X.XGetWindowAttributes(Display, window, attributes); }) && status != 0); }
-            finally { Marshal.FreeHGlobal(attributes); }
+            int[] g = null;
+            return Bool(window != IntPtr.Zero && Quietly(Display, delegate { g = Geometry(window); }) && g != null);
         }
         /// <summary>
         /// GWL_STYLE (-16) and GWL_EXSTYLE (-20): the value last set, else the control's CreateParams.
@@ -373,7 +369,7 @@ namespace WindowsStandIn
                 {
                     Bitmap below; int[] at;
                     if (sibling == whole) break;
-                    if (layers.TryGetValue(sibling, out below) && (at = Geometry(sibling)) != null && IsMapped(sibling)) g.DrawImageUnscaled(below, at[0] - left, at[1] - top);
+                    if (layers.TryGetValue(sibling, out below) && (at = Geometry(sibling)) != null && at[4] == 2) g.DrawImageUnscaled(below, at[0] - left, at[1] - top);
                 }
                 g.DrawImageUnscaled(content, 0, 0);
             }
