@@ -57,9 +57,7 @@ namespace WindowsStandIn
         /// </summary>
         static void Paint()
         {
-            IntPtr type, count, after, data; int format; string path = null;
-            if (X.XGetWindowProperty(display, root, wallpaper, IntPtr.Zero, (IntPtr)65536, false, IntPtr.Zero, out type, out format, out count, out after, out data) == 0 && data != IntPtr.Zero)
-            { byte[] bytes = new byte[(int)count]; Marshal.Copy(data, bytes, 0, bytes.Length); X.XFree(data); path = System.Text.Encoding.UTF8.GetString(bytes); }
+            string path = Win32.Text(display, root, Win32.WallpaperProperty);
             Bitmap image = null;
             try { if (!string.IsNullOrEmpty(path)) using (Image file = Image.FromFile(path)) image = new Bitmap(file, width, height); } catch (Exception) { image = null; }
             if (image == null) { D.XSetWindowBackground(display, progman, (IntPtr)Win32.DesktopColour); D.XClearWindow(display, progman); X.XFlush(display); return; }

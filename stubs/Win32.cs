@@ -86,10 +86,14 @@ namespace WindowsStandIn
             if (list != IntPtr.Zero) X.XFree(list);
             return parent;
         }
-        static string Text(IntPtr window, string property)
+        static string Text(IntPtr window, string property) { return Text(Display, window, property); }
+        /// <summary>
+        /// A UTF-8 text property of the window, or null when it has none.
+        /// </summary>
+        internal static string Text(IntPtr connection, IntPtr window, string property)
         {
             IntPtr type, count, after, data; int format;
-            if (X.XGetWindowProperty(Display, window, X.XInternAtom(Display, property, false), IntPtr.Zero, (IntPtr)65536, false, IntPtr.Zero, out type, out format, out count, out after, out data) != 0 || data == IntPtr.Zero) return null;
+            if (X.XGetWindowProperty(connection, window, X.XInternAtom(connection, property, false), IntPtr.Zero, (IntPtr)65536, false, IntPtr.Zero, out type, out format, out count, out after, out data) != 0 || data == IntPtr.Zero) return null;
             byte[] bytes = new byte[(int)count];
             Marshal.Copy(data, bytes, 0, bytes.Length); X.XFree(data);
             return Encoding.UTF8.GetString(bytes);
@@ -337,6 +341,8 @@ namespace WindowsStandIn
             InputShape(window);
             Bitmap previous;
             if (layers.TryGetValue(whole, out previous)) previous.Dispose();
+            // The window's pixels and what it shows go with the window.
+            else control.Disposed += delegate { layers[whole].Dispose(); layers.Remove(whole); if (control.BackgroundImage != null) control.BackgroundImage.Dispose(); };
             layers[whole] = content;
             Image old = control.BackgroundImage;
             control.BackgroundImageLayout = ImageLayout.None;
