@@ -13,6 +13,7 @@ static P (*root_domain)(void); static P (*thread_attach)(P); static P (*assembly
 static P (*assembly_image)(P); static P (*class_from_name)(P, const char *, const char *);
 static P (*method_from_name)(P, const char *, int); static P (*runtime_invoke)(P, P, P *, P *);
 static P (*object_unbox)(P); static void (*print_exception)(P);
+static P (*enter_unsafe)(P *); static void (*exit_unsafe)(P, P *);
 static P win32;
 
 static P method(const char *name, int count) {
@@ -33,13 +34,22 @@ static P method(const char *name, int count) {
     return win32 ? method_from_name(win32, name, count) : 0;
 }
 
-static intptr_t forward(P *cache, const char *name, int count, P *args) {
+/* A P/Invoke leaves the calling thread in Mono's GC-safe state, in which the runtime must not be
+   entered: the embedding calls run inside a GC-unsafe region, as Mono's own icalls do. */
+static intptr_t invoke(P *cache, const char *name, int count, P *args) {
     if (!*cache) *cache = method(name, count);
     if (!*cache) { fprintf(stderr, "win32 stand-in: no method %s\n", name); return 0; }
     thread_attach(root_domain());
     P error = 0, result = runtime_invoke(*cache, 0, args, &error);
     if (error) { print_exception(error); return 0; }
     return result ? *(intptr_t *)object_unbox(result) : 0;
+}
+
+static intptr_t forward(P *cache, const char *name, int count, P *args) {
+    if (!enter_unsafe) { enter_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_enter_gc_unsafe_region"); exit_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_exit_gc_unsafe_region"); }
+    if (!enter_unsafe || !exit_unsafe) return invoke(cache, name, count, args);
+    P stack, cookie = enter_unsafe(&stack); intptr_t result = invoke(cache, name, count, args);
+    exit_unsafe(cookie, &stack); return result;
 }
 
 #define EXPORT(type, name, count, params, ...) \
