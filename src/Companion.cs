@@ -46,7 +46,7 @@ namespace RenvoNex.MyCocoaTree {
  /// The overlay must still be parented to the found window, which fails after the desktop window is
  /// replaced.
  /// </summary>
- bool HostValid(){return desktop!=IntPtr.Zero&&Native.IsWindow(desktop)&&(IntPtr)Native.GetParent(overlay.Handle)==desktop;}
+ bool HostValid(){return desktop!=IntPtr.Zero&&Native.IsWindow(desktop)&&Native.GetParent(overlay.Handle)==desktop;}
  /// <summary>
  /// Everything is hidden first. Any failed attach leaves desktop at zero, so HostValid stays false
  /// and all artwork stays hidden until the next reconnect.
@@ -60,7 +60,7 @@ namespace RenvoNex.MyCocoaTree {
  /// <summary>
  /// The 54 px square is clamped 4 px inside the working area, so 58 is 54 plus 4.
  /// </summary>
- void UpdateStageInfo(){if(!HostValid()||!state.ShowStageInfo){stageInfo.Hide();return;}RectangleF top=Art.TreeRectangle(state);int x=treeBounds.Left+(int)(top.Right*factor)+8,y=treeBounds.Top+(int)(top.Top*factor)+8;Rectangle w=screen.WorkingArea;x=Math.Max(w.Left+4,Math.Min(screen.WorkingArea.Right-58,x));Rectangle w2=screen.WorkingArea;y=Math.Max(w2.Top+4,Math.Min(screen.WorkingArea.Bottom-58,y));DesktopHost.Move(stageInfo,desktop,new Rectangle(x,y,54,54));stageInfo.RefreshStage(state);if(!stageInfo.Visible)stageInfo.Show();}
+ void UpdateStageInfo(){if(!HostValid()||!state.ShowStageInfo){stageInfo.Hide();return;}RectangleF top=Art.TreeRectangle(state);int x=treeBounds.Left+(int)(top.Right*factor)+8,y=treeBounds.Top+(int)(top.Top*factor)+8;Rectangle w=screen.WorkingArea;x=Math.Max(w.Left+4,Math.Min(w.Right-58,x));y=Math.Max(w.Top+4,Math.Min(w.Bottom-58,y));DesktopHost.Move(stageInfo,desktop,new Rectangle(x,y,54,54));stageInfo.RefreshStage(state);if(!stageInfo.Visible)stageInfo.Show();}
  /// <summary>
  /// Resetting previous means the time since the last tick is never passed to Advance. Every
  /// settings change saves, and pause or reduced motion slows ticks to 1 s.

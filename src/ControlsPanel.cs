@@ -284,7 +284,7 @@ namespace RenvoNex.MyCocoaTree
             {
                 int id = m.WParam.ToInt32();
                 if (id == 101 && QuitRequested != null) QuitRequested();
-                if (m.WParam.ToInt32() == 102 && Reopen != null) Reopen();
+                if (id == 102 && Reopen != null) Reopen();
             }
             base.WndProc(ref m);
         }

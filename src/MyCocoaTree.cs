@@ -390,7 +390,7 @@ namespace RenvoNex.MyCocoaTree
                 DrawPoints(g, source, new[] { new PointF(-w / 2, -h / 2), new PointF(w / 2, -h / 2), new PointF(-w / 2, h / 2) }, new RectangleF(0, 0, source.Width, source.Height), attrs); }
             return bitmap;
         }
-        public static void Pod(Graphics g, int index, RectangleF area) { RectangleF source = PodSources[index]; Rectangle bounds = SourceBounds; source.Offset(-bounds.Left, -SourceBounds.Top); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Photo, area, source, GraphicsUnit.Pixel); }
+        public static void Pod(Graphics g, int index, RectangleF area) { RectangleF source = PodSources[index]; source.Offset(-SourceBounds.Left, -SourceBounds.Top); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(Photo, area, source, GraphicsUnit.Pixel); }
     }
     public sealed class FrameRenderer : IDisposable
     {

@@ -146,21 +146,14 @@ namespace RenvoNex.MyCocoaTree
                 demoPreferences.SetStartingGrowth(-5); Check(demoPreferences.Growth == 0, "Starting growth clamps at zero", results);
                 demoPreferences.SetStartingGrowth(150); Check(demoPreferences.Growth == 1, "Starting growth clamps at maturity", results);
 
-                // TreeState is used here as a reference type, so `stopped` and `loaded` are one
-                // object. Back-dating `stopped.SavedUtc` is what puts a two-hour-old timestamp
-                // into the file written from `loaded`.
-                TreeState stopped = loaded;
-                stopped.SavedUtc = DateTime.UtcNow.AddHours(-2);
+                loaded.SavedUtc = DateTime.UtcNow.AddHours(-2);
                 // The serializer is called directly rather than through SaveStore.Save, so the
                 // file holds exactly this object, back-dated SavedUtc included.
                 using (FileStream stream = File.Create(path)) new DataContractJsonSerializer(typeof(TreeState)).WriteObject(stream, loaded);
                 // The saved state is paused, so two hours offline must add nothing.
                 Check(SaveStore.Load(path, out _).GrowthSeconds == loaded.GrowthSeconds, "Offline paused growth", results);
                 loaded.Paused = false; loaded.Demo = true;
-                // Again the same object as `loaded`, so the timestamp below lands in what gets
-                // serialized.
-                TreeState elapsed = loaded;
-                elapsed.SavedUtc = DateTime.UtcNow.AddHours(-2);
+                loaded.SavedUtc = DateTime.UtcNow.AddHours(-2);
                 using (FileStream stream = File.Create(path)) new DataContractJsonSerializer(typeof(TreeState)).WriteObject(stream, loaded);
                 // Expects 7200 seconds of offline growth, with 5 seconds of slack for the time
                 // between stamping and loading. Starting from the normalized .25 (64800 s), 64800
@@ -409,10 +402,7 @@ namespace RenvoNex.MyCocoaTree
                     state.ReducedMotion = false;
                 }
                 int wallpaperActions = 0, stageActions = 0;
-                // Alias, not a copy: the panel writes into `state`, which the checks read back
-                // through `controlState`.
-                TreeState controlState = state;
-                using (ControlsPanel panel = new ControlsPanel(controlState, () => { }, () => { }, action => wallpaperActions++, stage => stageActions++))
+                using (ControlsPanel panel = new ControlsPanel(state, () => { }, () => { }, action => wallpaperActions++, stage => stageActions++))
                 {
                     panel.Status.Text = "Growing · 25.0% · Saved on this device.\r\nBackground only · Ctrl+Alt+Q quits";
                     // Reading Handle forces the window to be created before its controls are
@@ -430,7 +420,7 @@ namespace RenvoNex.MyCocoaTree
                         if (control is BackgroundCard card)
                         {
                             card.PerformClick();
-                            Check(controlState.BackgroundChoice == card.Choice, "Background card selects " + card.Text, results);
+                            Check(state.BackgroundChoice == card.Choice, "Background card selects " + card.Text, results);
                             backgroundCards++;
                         }
                     Check(backgroundCards == 10, "All ten background thumbnails are selectable", results);
@@ -441,10 +431,10 @@ namespace RenvoNex.MyCocoaTree
                     Application.DoEvents();
                     foreach (Control control in Descendants(panel))
                         if (control is Button button && button.Text == "Variable") button.PerformClick();
-                    Check(controlState.Weather == 7, "Variable weather button selects its saved mode", results);
+                    Check(state.Weather == 7, "Variable weather button selects its saved mode", results);
                     foreach (Control control in Descendants(panel))
                         if (control is Button button && button.Text == "Quick · 45 seconds") button.PerformClick();
-                    Check(controlState.WeatherPeriod == 45, "Variable weather pace button selects its saved duration", results);
+                    Check(state.WeatherPeriod == 45, "Variable weather pace button selects its saved duration", results);
                     panel.ShowSection(0);
                     Application.DoEvents();
                     foreach (Control control in Descendants(panel))
