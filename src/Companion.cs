@@ -37,7 +37,7 @@ namespace RenvoNex.MyCocoaTree {
  /// fit and the height fit against 620 art units. The tree sits on the bottom edge, and both sides
  /// are at least 1 px.
  /// </summary>
- public static Rectangle Placement(Rectangle work,TreeState state,out float factor){int width=Art.DisplayWidth(state);int inset=Math.Min(state.Inset,Math.Max(0,(work.Width-1)/2));factor=Math.Min(state.Size/100f,Math.Min((work.Width-inset*2)/(float)Art.Width,work.Height/620f));int w=Math.Max(1,(int)(width*factor)),h=Math.Max(1,(int)(620*factor));return new Rectangle(state.Right?work.Right-inset-w:work.Left+inset,work.Bottom-h,w,h);}
+ public static Rectangle Placement(Rectangle work,TreeState state,out float factor){int width=Art.DisplayWidth(state);int inset=Math.Min(state.Inset,Math.Max(0,(work.Width-1)/2));factor=Math.Min(state.Size/100f,Math.Min((work.Width-inset*2)/(float)Art.Width,work.Height/(float)Art.Height));int w=Math.Max(1,(int)(width*factor)),h=Math.Max(1,(int)(Art.Height*factor));return new Rectangle(state.Right?work.Right-inset-w:work.Left+inset,work.Bottom-h,w,h);}
  /// <summary>
  /// Falls back to the primary screen when the saved monitor name is not connected.
  /// </summary>

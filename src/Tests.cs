@@ -63,7 +63,7 @@ namespace RenvoNex.MyCocoaTree
                 Check(state.GrowthSeconds == initial + 280, "Offline growth uses selected rate", results);
                 // 259200 s is 3 × 24 × 3600, the maturity point. Growth is GrowthSeconds / 259200,
                 // capped at 1.
-                state.Advance(259200, true); Check(state.Growth == 1, "Growth caps at maturity", results);
+                state.Advance(TreeState.Duration, true); Check(state.Growth == 1, "Growth caps at maturity", results);
                 state.GrowthSeconds = double.NaN; state.Size = 999; state.Normalize();
                 // NaN seconds and an out-of-range size are reset to Growth .25 (64800 s) and Size
                 // 110.
@@ -183,7 +183,7 @@ namespace RenvoNex.MyCocoaTree
                         // GrowthSeconds = 259200 × growth. The tree must sit exactly 12 px from
                         // the chosen edge, and the scaled art must fit the window width with 1 px
                         // of rounding slack.
-                        TreeState c = new TreeState { GrowthSeconds = 3 * 24 * 3600 * growth, Inset = 12, Right = rightSide };
+                        TreeState c = new TreeState { GrowthSeconds = TreeState.Duration * growth, Inset = 12, Right = rightSide };
                         Rectangle p = Companion.Placement(screen, c, out float scale);
                         RectangleF art = Art.TreeRectangle(c);
                         Check((rightSide ? screen.Right - p.Right : p.Left - screen.Left) == 12 && art.Left >= 0 && art.Right * scale <= p.Width + 1,
@@ -205,10 +205,10 @@ namespace RenvoNex.MyCocoaTree
                 {
                     // 0.005 past a stage start is 1296 s inside that stage. Only the last stage
                     // (5) carries 3 pods.
-                    TreeState staged = new TreeState { GrowthSeconds = 3 * 24 * 3600 * (Art.StageStarts[stage] + .005) };
+                    TreeState staged = new TreeState { GrowthSeconds = TreeState.Duration * (Art.StageStarts[stage] + .005) };
                     Check(Art.StageIndex(staged.Growth) == stage && Art.PodCount(staged) == (stage == 5 ? 3 : 0),
                           "Distinct stage " + Art.StageNames[stage] + "; pods only at maturity", results);
-                    using (Bitmap stageImage = new Bitmap(Art.Width, 620))
+                    using (Bitmap stageImage = new Bitmap(Art.Width, Art.Height))
                     using (Graphics stageGraphics = Graphics.FromImage(stageImage))
                     {
                         stageGraphics.Clear(Color.Transparent);
@@ -222,8 +222,8 @@ namespace RenvoNex.MyCocoaTree
                 for (int stage = 1; stage < 6; stage++)
                     foreach (double offset in new[] { -.019, -.009, 0, .001 })
                     {
-                        TreeState transition = new TreeState { GrowthSeconds = 3 * 24 * 3600 * (Art.StageStarts[stage] + offset) };
-                        using (Bitmap transitionImage = new Bitmap(Art.Width, 620))
+                        TreeState transition = new TreeState { GrowthSeconds = TreeState.Duration * (Art.StageStarts[stage] + offset) };
+                        using (Bitmap transitionImage = new Bitmap(Art.Width, Art.Height))
                         using (Graphics transitionGraphics = Graphics.FromImage(transitionImage)) Art.Draw(transitionGraphics, transition, 0, true, true);
                     }
                 results.Add("PASS: All five stage transition bands render successfully.");
@@ -279,13 +279,13 @@ namespace RenvoNex.MyCocoaTree
                       "Changing background uses the selected image and one original backup", results);
                 service.Restore();
 
-                state = new TreeState { Weather = 2, EdgeCrop = 0, GrowthSeconds = 3 * 24 * 3600 };
+                state = new TreeState { Weather = 2, EdgeCrop = 0, GrowthSeconds = TreeState.Duration };
                 int baseline = 0;
                 Stopwatch timer = Stopwatch.StartNew();
                 using (Overlay overlay = new Overlay())
                 using (FrameRenderer renderer = new FrameRenderer())
                 {
-                    overlay.Bounds = new Rectangle(0, 0, Art.Width, 620);
+                    overlay.Bounds = new Rectangle(0, 0, Art.Width, Art.Height);
                     // Win32 GetGuiResources with flag 0 counts GDI objects. That count is what the
                     // handle-leak checks below compare.
                     int extended = Native.GetWindowLong(overlay.Handle, -20);
@@ -294,7 +294,7 @@ namespace RenvoNex.MyCocoaTree
                     Check((extended & 0x08080020) == 0x08080020, "Native layered/click-through/no-activate styles", results);
                     for (int frame = 0; frame < 170; frame++)
                     {
-                        using (Bitmap bitmap = renderer.Render(Art.Width, 620, 1, state, frame * .05))
+                        using (Bitmap bitmap = renderer.Render(Art.Width, Art.Height, 1, state, frame * .05))
                         {
                             overlay.Present(bitmap);
                             if (frame == 0)
@@ -328,7 +328,7 @@ namespace RenvoNex.MyCocoaTree
                         Check(mask.GetPixel(19, 34).A == 1 && mask.GetPixel(0, 0).A == 0, "Almost invisible pod hit mask excludes corners", results);
                         // No WS_EX_TRANSPARENT here, unlike the other overlays, or the pod could
                         // never be clicked.
-                        Check((Native.GetWindowLong(pod.Handle, -20) & 0x20) == 0, "Pod accepts clicks only within its alpha mask", results);
+                        Check((Native.GetWindowLong(pod.Handle, -20) & Native.Transparent) == 0, "Pod accepts clicks only within its alpha mask", results);
                     }
                 }
 
@@ -380,7 +380,7 @@ namespace RenvoNex.MyCocoaTree
                         WeatherSimulation weatherSimulation = new WeatherSimulation(1);
                         weatherSimulation.Configure(6, 45);
                         int weatherStyles = Native.GetWindowLong(weather.Handle, -20);
-                        Check(Native.GetParent(weather.Handle) == parent.Handle && (weatherStyles & 0x00000020) != 0 && (weatherStyles & 0x00000008) == 0,
+                        Check(Native.GetParent(weather.Handle) == parent.Handle && (weatherStyles & Native.Transparent) != 0 && (weatherStyles & 0x00000008) == 0,
                               "Weather is a click-through desktop child, never topmost", results);
                         // One draw before the baseline, so first-frame allocations are not counted
                         // as growth.
@@ -531,7 +531,7 @@ namespace RenvoNex.MyCocoaTree
                         popup.Present(artwork);
                         // The icon must take clicks (no WS_EX_TRANSPARENT), while its alpha-0
                         // corners let clicks pass.
-                        Check((Native.GetWindowLong(popup.Handle, -20) & 0x00000020) == 0 && artwork.GetPixel(0, 0).A == 0,
+                        Check((Native.GetWindowLong(popup.Handle, -20) & Native.Transparent) == 0 && artwork.GetPixel(0, 0).A == 0,
                               "Stage icon captures its visible circle, not transparent corners", results);
                         if (stage == 2)
                         {
@@ -549,7 +549,7 @@ namespace RenvoNex.MyCocoaTree
                 {
                     hud.Bounds = new Rectangle(0, 0, 220, 62); hud.Present(image);
                     image.Save(Path.Combine(Path.GetDirectoryName(report), "progress-preview.png"), ImageFormat.Png);
-                    Check((Native.GetWindowLong(hud.Handle, -20) & 0x20) != 0 && !hud.TopMost, "Desktop progress is click-through and never topmost", results);
+                    Check((Native.GetWindowLong(hud.Handle, -20) & Native.Transparent) != 0 && !hud.TopMost, "Desktop progress is click-through and never topmost", results);
                 }
                 using (WallpaperPreview wallpaperPreview = new WallpaperPreview(() => { }, 0))
                 {

@@ -117,7 +117,7 @@ internal static class StageEducation {
 internal sealed class StageInfoWindow : Overlay {
  readonly ToolTip tip=new ToolTip(); int lastStage=-1;
  public StageInfoWindow(Action open){ Cursor=Cursors.Hand; MouseClick+=delegate(object sender,MouseEventArgs e){ if(e.Button==MouseButtons.Left) open(); }; }
- protected override CreateParams CreateParams { get { CreateParams p=base.CreateParams; p.ExStyle&=~0x00000020; return p; } }
+ protected override CreateParams CreateParams { get { CreateParams p=base.CreateParams; p.ExStyle&=~Native.Transparent; return p; } }
  /// <summary>
  /// The tooltip and artwork are rebuilt only when the stage index changes; Reset forces the next
  /// call to rebuild.
