@@ -271,11 +271,11 @@ namespace RenvoNex.MyCocoaTree
                 Check(backend.SetCount == 4, "Failed apply retains a usable restore record", results);
                 int capturesBefore = backend.CaptureCount;
                 service.Apply(1);
-                string tuscanyPath = backend.Current.Path;
+                string grovePath = backend.Current.Path;
                 service.Apply(2);
                 // After a restore the next apply takes one fresh backup. Switching from choice 1
                 // to 2 must not take a second backup and must change the applied path.
-                Check(backend.CaptureCount == capturesBefore + 1 && tuscanyPath != backend.Current.Path,
+                Check(backend.CaptureCount == capturesBefore + 1 && grovePath != backend.Current.Path,
                       "Changing background uses the selected image and one original backup", results);
                 service.Restore();
 
@@ -357,14 +357,14 @@ namespace RenvoNex.MyCocoaTree
                     Check(particles.Count >= 12 && particles.Count <= 24, "Screen-wide effects have bounded sprite count", results);
                     // Handle identity shows the particle windows were reused rather than recreated
                     // by the Configure call below.
-                    IntPtr first_particle = particles.FirstHandle;
+                    IntPtr firstParticle = particles.FirstHandle;
                     state.ShowProgress = true; state.GrowthRate = 12;
                     particles.Configure(parent.Handle, new Rectangle(0, 0, 1366, 768), state);
-                    Check(first_particle == particles.FirstHandle, "Growth/progress controls do not restart particle windows", results);
+                    Check(firstParticle == particles.FirstHandle, "Growth/progress controls do not restart particle windows", results);
                     Check(particles.SpansWidth(), "Particles span left and right sides of the desktop", results);
                     int maxAlpha = particles.MaximumOpacity();
                     Check(maxAlpha > 100 && maxAlpha <= 255, "Leaf sprites keep visible contrast (max alpha " + maxAlpha + ")", results);
-                    using (Bitmap snow = WeatherLayer.Snapshot(1366, 768, 2, 3, 75)) snow.Save(Path.Combine(Path.GetDirectoryName(report), "rain-preview.png"), ImageFormat.Png);
+                    using (Bitmap rain = WeatherLayer.Snapshot(1366, 768, 2, 3, 75)) rain.Save(Path.Combine(Path.GetDirectoryName(report), "rain-preview.png"), ImageFormat.Png);
                     using (Bitmap leaf = Art.LeafSprite(0, 65)) leaf.Save(Path.Combine(Path.GetDirectoryName(report), "leaf-preview.png"), ImageFormat.Png);
                     Stopwatch moveTimer = Stopwatch.StartNew();
                     // 150 moves at .08 s apart cover 12 s of animation.
@@ -504,12 +504,12 @@ namespace RenvoNex.MyCocoaTree
                     settings.Hide();
                 }
                 // Stage -1 here, against 0 to 5 in the stage loop below.
-                for (int island = 0; island < 3; island++)
-                    using (InfoPanel info = new InfoPanel(island, -1))
+                for (int topic = 0; topic < 3; topic++)
+                    using (InfoPanel info = new InfoPanel(topic, -1))
                     {
                         _ = info.Handle;
-                        Check(info.Controls.Count > 0 && info.BackgroundImage != null, "Education panel " + (island + 1) + " uses cocoa photograph", results);
-                        if (island == 0)
+                        Check(info.Controls.Count > 0 && info.BackgroundImage != null, "Education panel " + (topic + 1) + " uses cocoa photograph", results);
+                        if (topic == 0)
                         {
                             info.Show(); Application.DoEvents();
                             using (Bitmap preview = new Bitmap(info.Width, info.Height))

@@ -71,7 +71,7 @@ public sealed class WallpaperService {
 }
 public sealed class WallpaperPreview : Form {
     readonly Bitmap image;
-    public WallpaperPreview(Action apply,int choice=0){ Text="My Cocoa Tree · "+WallpaperAsset.Names[choice]+" preview"; StartPosition=FormStartPosition.CenterScreen; Size=new Size(Math.Min(960,Screen.PrimaryScreen.WorkingArea.Width-60),Math.Min(640,Screen.PrimaryScreen.WorkingArea.Height-60)); image=WallpaperAsset.Load(choice); BackColor=Color.FromArgb(27,41,30); PictureBox pictureBox=new PictureBox{Dock=DockStyle.Fill,Image=image,SizeMode=PictureBoxSizeMode.Zoom}; FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=70,Padding=new Padding(12),BackColor=Color.FromArgb(248,244,233)}; bar.Controls.Add(new Label(){Text="Preview only. Apply changes the wallpaper on all monitors.\r\nYour previous still image will be saved for Restore.",Width=570,Height=42}); Button apply2=new Button(){Text="Apply wallpaper",Width=150,Height=36}; apply2.Click+=delegate{apply();}; bar.Controls.Add(apply2); Controls.Add(pictureBox); Controls.Add(bar); FormClosed+=delegate{ image.Dispose(); };
+    public WallpaperPreview(Action apply,int choice=0){ Text="My Cocoa Tree · "+WallpaperAsset.Names[choice]+" preview"; StartPosition=FormStartPosition.CenterScreen; Size=new Size(Math.Min(960,Screen.PrimaryScreen.WorkingArea.Width-60),Math.Min(640,Screen.PrimaryScreen.WorkingArea.Height-60)); image=WallpaperAsset.Load(choice); BackColor=Color.FromArgb(27,41,30); PictureBox pictureBox=new PictureBox{Dock=DockStyle.Fill,Image=image,SizeMode=PictureBoxSizeMode.Zoom}; FlowLayoutPanel bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=70,Padding=new Padding(12),BackColor=Color.FromArgb(248,244,233)}; bar.Controls.Add(new Label(){Text="Preview only. Apply changes the wallpaper on all monitors.\r\nYour previous still image will be saved for Restore.",Width=570,Height=42}); Button applyButton=new Button(){Text="Apply wallpaper",Width=150,Height=36}; applyButton.Click+=delegate{apply();}; bar.Controls.Add(applyButton); Controls.Add(pictureBox); Controls.Add(bar); FormClosed+=delegate{ image.Dispose(); };
     }
     protected override void Dispose(bool disposing){ if(disposing) image.Dispose(); base.Dispose(disposing); }
 }
@@ -85,7 +85,7 @@ internal static class ScenePreview {
     /// The tree is placed within the top 730 px of the 768 px frame. Leaves step 132 px across and
     /// wrap within 550 px vertically; the ninth leaf (i=8) lands at y 100+616%550=166.
     /// </summary>
-    public static void Save(string path,bool right,bool rain=false){ using(Bitmap image=WallpaperAsset.Load()) using(Bitmap m=new Bitmap(1366,768)) using(Graphics g=Graphics.FromImage(m)){ g.DrawImage(image,new Rectangle(0,0,1366,768)); TreeState state=new TreeState(); state.GrowthSeconds=207360; state.Right=right; float scale; Rectangle target=Companion.Placement(new Rectangle(0,0,1366,730),state,out scale); GraphicsState saved=g.Save(); g.TranslateTransform(target.X,target.Y); g.ScaleTransform(scale,scale); Art.Draw(g,state,0,true,true); g.Restore(saved); using(Bitmap stage=GrowthHud.Artwork(state)) g.DrawImageUnscaled(stage,1134,12); for(int i=0;i<9;i++){ using(Bitmap leaf=Art.LeafSprite(i%5,65)) g.DrawImageUnscaled(leaf,150+i*132,100+(i*77)%550);} if(rain) using(Bitmap rainImage=WeatherLayer.Snapshot(1366,768,2,3,75)) g.DrawImageUnscaled(rainImage,0,0); m.Save(path,System.Drawing.Imaging.ImageFormat.Png); } }
+    public static void Save(string path,bool right,bool rain=false){ using(Bitmap image=WallpaperAsset.Load()) using(Bitmap m=new Bitmap(1366,768)) using(Graphics g=Graphics.FromImage(m)){ g.DrawImage(image,new Rectangle(0,0,1366,768)); TreeState state=new TreeState(); state.GrowthSeconds=207360; state.Right=right; float scale; Rectangle target=Companion.Placement(new Rectangle(0,0,1366,730),state,out scale); GraphicsState saved=g.Save(); g.TranslateTransform(target.X,target.Y); g.ScaleTransform(scale,scale); Art.Draw(g,state,0,true,true); g.Restore(saved); using(Bitmap hud=GrowthHud.Artwork(state)) g.DrawImageUnscaled(hud,1134,12); for(int i=0;i<9;i++){ using(Bitmap leaf=Art.LeafSprite(i%5,65)) g.DrawImageUnscaled(leaf,150+i*132,100+(i*77)%550);} if(rain) using(Bitmap rainImage=WeatherLayer.Snapshot(1366,768,2,3,75)) g.DrawImageUnscaled(rainImage,0,0); m.Save(path,System.Drawing.Imaging.ImageFormat.Png); } }
 }
 internal static class StagePreview {
     /// <summary>
@@ -134,8 +134,8 @@ internal sealed class StageInfoWindow : Overlay {
    g.FillEllipse(fill,1,1,51,51); g.DrawEllipse(stroke,2,2,49,49);
    // Stage art is fitted into a 28×36 box at (8,8) and centred across it. A 100×200 image gives
    // ratio 0.18, so it is drawn 18×36 at x 13.
-   Bitmap scaled=Art.Stages[stage]; float ratio=Math.Min(28f/scaled.Width,36f/scaled.Height);
-   g.DrawImage(scaled,new RectangleF(8+(28-scaled.Width*ratio)/2,8,scaled.Width*ratio,scaled.Height*ratio));
+   Bitmap image=Art.Stages[stage]; float ratio=Math.Min(28f/image.Width,36f/image.Height);
+   g.DrawImage(image,new RectangleF(8+(28-image.Width*ratio)/2,8,image.Width*ratio,image.Height*ratio));
    g.DrawString("i",label,ink,36,26);
   }
   return bitmap;

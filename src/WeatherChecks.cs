@@ -10,22 +10,22 @@ namespace RenvoNex.MyCocoaTree
     {
         internal static void Run(List<string> results, string directory)
         {
-            WeatherSimulation clear = new WeatherSimulation(1);
-            clear.Configure(2, 180);
             WeatherSimulation rain = new WeatherSimulation(1);
-            rain.Configure(3, 180);
+            rain.Configure(2, 180);
             WeatherSimulation downpour = new WeatherSimulation(1);
-            downpour.Configure(6, 180);
-            int clearDrops = WeatherLayer.DropCount(new Size(1366, 768), clear.Profile);
+            downpour.Configure(3, 180);
+            WeatherSimulation storm = new WeatherSimulation(1);
+            storm.Configure(6, 180);
             int rainDrops = WeatherLayer.DropCount(new Size(1366, 768), rain.Profile);
+            int downpourDrops = WeatherLayer.DropCount(new Size(1366, 768), downpour.Profile);
             // Both drop counts use the same 1366 × 768 size, so only the profile differs.
-            Tests.Check(rainDrops >= clearDrops * 3,
-                "Downpour has at least three times the heavy-rain drop count (" + rainDrops +
-                " vs " + clearDrops + ")", results);
+            Tests.Check(downpourDrops >= rainDrops * 3,
+                "Downpour has at least three times the heavy-rain drop count (" + downpourDrops +
+                " vs " + rainDrops + ")", results);
             // Lightning should peak at time 4.325 and be gone by 5.0.
-            Tests.Check(WeatherLayer.LightningStrength(downpour.Profile, 4.325) > 0.90 &&
-                WeatherLayer.LightningStrength(downpour.Profile, 5.0) == 0 &&
-                WeatherLayer.LightningStrength(clear.Profile, 4.325) == 0,
+            Tests.Check(WeatherLayer.LightningStrength(storm.Profile, 4.325) > 0.90 &&
+                WeatherLayer.LightningStrength(storm.Profile, 5.0) == 0 &&
+                WeatherLayer.LightningStrength(rain.Profile, 4.325) == 0,
                 "Lightning occurs in Storm and fades; ordinary rain has no lightning", results);
             int strikes = 0;
             bool inside = false;
@@ -33,7 +33,7 @@ namespace RenvoNex.MyCocoaTree
             {
                 // Sampling every 0.1 s over 120 s, a strike is counted only on its rising edge, so
                 // a flash lasting several samples counts once.
-                bool strike = WeatherLayer.LightningStrength(downpour.Profile, tenth * 0.1) > 0.01;
+                bool strike = WeatherLayer.LightningStrength(storm.Profile, tenth * 0.1) > 0.01;
                 if (strike && !inside) strikes++;
                 inside = strike;
             }
@@ -41,8 +41,8 @@ namespace RenvoNex.MyCocoaTree
                 "Storm flashes are occasional, not rapid or continuous", results);
             using (Bitmap snapshotStart = WeatherLayer.Snapshot(320, 180, 5, 0, 75))
             using (Bitmap snapshotLater = WeatherLayer.Snapshot(320, 180, 5, 12, 75))
-            using (Bitmap clearStart = WeatherLayer.Snapshot(320, 180, 6, 0, 75))
-            using (Bitmap clearLater = WeatherLayer.Snapshot(320, 180, 6, 12, 75))
+            using (Bitmap stormStart = WeatherLayer.Snapshot(320, 180, 6, 0, 75))
+            using (Bitmap stormLater = WeatherLayer.Snapshot(320, 180, 6, 12, 75))
             {
                 int changed = 0, baseChanged = 0, maximumAlpha = 0;
                 double meanAlpha = 0, topAlpha = 0;
@@ -54,8 +54,8 @@ namespace RenvoNex.MyCocoaTree
                     maximumAlpha = Math.Max(maximumAlpha, c.A);
                     // Any channel difference between time 0 and time 12 counts as a changed pixel.
                     if (c != snapshotLater.GetPixel(x, y)) changed++;
-                    if (clearStart.GetPixel(x, y) != clearLater.GetPixel(x, y)) baseChanged++;
-                    if (y < 45) topAlpha += clearStart.GetPixel(x, y).A;
+                    if (stormStart.GetPixel(x, y) != stormLater.GetPixel(x, y)) baseChanged++;
+                    if (y < 45) topAlpha += stormStart.GetPixel(x, y).A;
                 }
                 // 57600 is 320 × 180, so this is the mean alpha over every pixel of the first
                 // snapshot.
@@ -67,12 +67,12 @@ namespace RenvoNex.MyCocoaTree
                 // profile's start frame.
                 Tests.Check(topAlpha / 14400.0 > 120, "Storm creates a substantial cloud bank across the sky", results);
             }
-            using (Bitmap storm = WeatherLayer.Snapshot(640, 360, 6, 4.325, 75))
+            using (Bitmap flash = WeatherLayer.Snapshot(640, 360, 6, 4.325, 75))
             {
                 int bright = 0;
                 for (int y = 0; y < 360; y++) for (int x = 0; x < 640; x++)
                 {
-                    Color c = storm.GetPixel(x, y);
+                    Color c = flash.GetPixel(x, y);
                     if (c.R > 210 && c.B > 220 && c.A > 170) bright++;
                 }
                 Tests.Check(bright > 15, "Rendered storm contains a visible branching lightning bolt", results);
