@@ -16,14 +16,19 @@ static P (*object_unbox)(P); static void (*print_exception)(P);
 static P (*enter_unsafe)(P *); static void (*exit_unsafe)(P, P *);
 static P win32;
 
+/* The embedding API is looked up once, when mono loads this library. */
+__attribute__((constructor)) static void bind(void) {
+    root_domain = dlsym(RTLD_DEFAULT, "mono_get_root_domain"); thread_attach = dlsym(RTLD_DEFAULT, "mono_thread_attach");
+    assembly_open = dlsym(RTLD_DEFAULT, "mono_domain_assembly_open"); assembly_image = dlsym(RTLD_DEFAULT, "mono_assembly_get_image");
+    class_from_name = dlsym(RTLD_DEFAULT, "mono_class_from_name"); method_from_name = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+    runtime_invoke = dlsym(RTLD_DEFAULT, "mono_runtime_invoke"); object_unbox = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+    print_exception = dlsym(RTLD_DEFAULT, "mono_print_unhandled_exception");
+    enter_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_enter_gc_unsafe_region"); exit_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_exit_gc_unsafe_region");
+}
+
 static P method(const char *name, int count) {
     if (!win32) {
         Dl_info self; char path[4096];
-        root_domain = dlsym(RTLD_DEFAULT, "mono_get_root_domain"); thread_attach = dlsym(RTLD_DEFAULT, "mono_thread_attach");
-        assembly_open = dlsym(RTLD_DEFAULT, "mono_domain_assembly_open"); assembly_image = dlsym(RTLD_DEFAULT, "mono_assembly_get_image");
-        class_from_name = dlsym(RTLD_DEFAULT, "mono_class_from_name"); method_from_name = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-        runtime_invoke = dlsym(RTLD_DEFAULT, "mono_runtime_invoke"); object_unbox = dlsym(RTLD_DEFAULT, "mono_object_unbox");
-        print_exception = dlsym(RTLD_DEFAULT, "mono_print_unhandled_exception");
         if (!root_domain || !dladdr((void *)method, &self)) { fprintf(stderr, "win32 stand-in: not running under mono\n"); return 0; }
         snprintf(path, sizeof path, "%s", self.dli_fname); char *slash = strrchr(path, '/');
         snprintf(slash ? slash + 1 : path, sizeof path - (slash ? slash + 1 - path : 0), "WindowsStandIn.exe");
@@ -34,8 +39,6 @@ static P method(const char *name, int count) {
     return win32 ? method_from_name(win32, name, count) : 0;
 }
 
-/* A P/Invoke leaves the calling thread in Mono's GC-safe state, in which the runtime must not be
-   entered: the embedding calls run inside a GC-unsafe region, as Mono's own icalls do. */
 static intptr_t invoke(P *cache, const char *name, int count, P *args) {
     if (!*cache) *cache = method(name, count);
     if (!*cache) { fprintf(stderr, "win32 stand-in: no method %s\n", name); return 0; }
@@ -45,8 +48,9 @@ static intptr_t invoke(P *cache, const char *name, int count, P *args) {
     return result ? *(intptr_t *)object_unbox(result) : 0;
 }
 
+/* A P/Invoke leaves the calling thread in Mono's GC-safe state, in which the runtime must not be
+   entered: the embedding calls run inside a GC-unsafe region, as Mono's own icalls do. */
 static intptr_t forward(P *cache, const char *name, int count, P *args) {
-    if (!enter_unsafe) { enter_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_enter_gc_unsafe_region"); exit_unsafe = dlsym(RTLD_DEFAULT, "mono_threads_exit_gc_unsafe_region"); }
     if (!enter_unsafe || !exit_unsafe) return invoke(cache, name, count, args);
     P stack, cookie = enter_unsafe(&stack); intptr_t result = invoke(cache, name, count, args);
     exit_unsafe(cookie, &stack); return result;
